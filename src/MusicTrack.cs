@@ -1,0 +1,4 @@
+namespace CaddiesBattle
+{
+    public enum MusicTrack { Menu, Matchmaking, Game }
+}

@@ -1,0 +1,12 @@
+namespace CaddiesBattle
+{
+    public enum NetOp
+    {
+        Load,
+        Ready,
+        Start,
+        Fell,
+        Out,
+        Win
+    }
+}
