@@ -173,7 +173,7 @@ namespace CaddiesBattle
         }
 
         public static Text Label(string name, Transform parent, string content, Font font, int size,
-         Color color, float outline)
+         Color color, float outline = 0)
         {
             var text = Rect(name, parent).gameObject.AddComponent<Text>();
             text.text = content;
