@@ -19,6 +19,7 @@ namespace Example
     {
         readonly TextWriter output;
         readonly bool paced;
+        Button hovered;   // the button under the pointer since the last click
 
         public Commands(TextWriter output, bool paced)
         {
@@ -110,17 +111,32 @@ namespace Example
         {
             var button = UnityEngine.Object.FindObjectsByType<Button>(FindObjectsSortMode.None)
                 .Where(b => b.interactable && b.GetComponentsInChildren<Graphic>().Any(Shows))
-                .LastOrDefault(b => Named(b, name) || b.GetComponentsInChildren<Text>().Any(t => t.text == name));
+                .LastOrDefault(b => Named(b, name) || b.GetComponentsInChildren<Text>().Any(t => t.text == name) || Legend(b) == name);
             if (button == null)
             {
                 output.WriteLine("? aucun bouton : " + name);
                 return;
             }
             var pointer = new PointerEventData(EventSystem.current);
+            // The pointer leaves the button it last clicked.
+            if (hovered != null && hovered != button)
+            {
+                foreach (var handler in hovered.GetComponents<IPointerExitHandler>()) handler.OnPointerExit(pointer);
+            }
+            hovered = button;
             foreach (var handler in button.GetComponents<IPointerEnterHandler>()) handler.OnPointerEnter(pointer);
             foreach (var handler in button.GetComponents<IPointerDownHandler>()) handler.OnPointerDown(pointer);
             foreach (var handler in button.GetComponents<IPointerUpHandler>()) handler.OnPointerUp(pointer);
             button.onClick.Invoke();
+        }
+
+        // A button without a caption (an icon) is named by the legend that follows it.
+        static string Legend(Button b)
+        {
+            var parent = b.transform.parent;
+            if (parent == null || b.GetComponentsInChildren<Text>().Any(t => t.text != "")) return null;
+            int next = Enumerable.Range(0, parent.childCount).First(i => parent.GetChild(i) == b.transform) + 1;
+            return next < parent.childCount ? parent.GetChild(next).GetComponent<Text>()?.text : null;
         }
 
         static T Find<T>(string name) where T : Component =>
