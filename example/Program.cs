@@ -20,6 +20,8 @@ namespace Example
             }
             Scenes.Register();
             Host.Start(scene, typeof(MainMenu).Assembly);
+            // The first frame (Start, Update) runs before anything shows, as in Unity.
+            Host.Frame();
             var commands = new Commands(Console.Out, true);
             string line;
             while (!Host.HasQuit && (line = Console.ReadLine()) != null)
