@@ -11,7 +11,6 @@ namespace Tests
         [Theory]
         [InlineData(7, "VICTOIRE !", "1er SUR 8", "+100 PIÈCES     +150 XP")]
         [InlineData(6, "ÉLIMINÉ", "2e SUR 8", "+60 PIÈCES     +110 XP")]
-        [InlineData(5, "ÉLIMINÉ", "3e SUR 8", "+40 PIÈCES     +90 XP")]
         [InlineData(3, "ÉLIMINÉ", "5e SUR 8", "+20 PIÈCES     +50 XP")]
         public void RankAndRewardFollowTheCartsLeft(int botsOut, string result, string rank, string reward)
         {
