@@ -17,8 +17,6 @@ namespace UnityEngine
         string objectName = "";
         internal bool destroyed;
 
-        internal bool IsDestroyed => destroyed;
-
         public virtual string name
         {
             get { return objectName; }
@@ -128,8 +126,6 @@ namespace UnityEngine
         internal bool kept;
         bool active = true;
         public string tag = "Untagged";
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {

@@ -102,13 +102,6 @@ namespace UnityStandIn
             }
         }
 
-        /// <summary>Runs the game that long, in game time (not paced to the clock).</summary>
-        public static void Run(float seconds)
-        {
-            int frames = Mathf.RoundToInt(seconds / FrameTime);
-            for (int i = 0; i < frames && !HasQuit; i++) Frame();
-        }
-
         // Unloads the old scene (all but the objects kept across loads), then builds the new one.
         static void Swap(string scene)
         {

@@ -1,6 +1,5 @@
 // Stand-in for UnityEngine's Transform and RectTransform: a real hierarchy with local position,
 // rotation and scale, world values computed from it. RectTransform only holds its layout values.
-using System.Collections;
 using System.Collections.Generic;
 using UnityStandIn;
 
@@ -8,7 +7,7 @@ namespace UnityEngine
 {
     public enum Space { World, Self }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         Transform parentTransform;
         internal readonly List<Transform> children = new List<Transform>();
@@ -25,12 +24,10 @@ namespace UnityEngine
         public Transform root => parentTransform == null ? this : parentTransform.root;
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
-        public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         public Vector3 localPosition { get { return localPos; } set { localPos = value; } }
         public Quaternion localRotation { get { return localRot; } set { localRot = value; } }
         public Vector3 localScale { get { return localScl; } set { localScl = value; } }
-        public Vector3 localEulerAngles { get { return localRot.eulerAngles; } set { localRot = Quaternion.Euler(value.x, value.y, value.z); } }
 
         public Vector3 position
         {
@@ -93,8 +90,6 @@ namespace UnityEngine
             if (relativeTo == Space.World) rotation = turn * rotation;
             else localRot = localRot * turn;
         }
-
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
