@@ -355,6 +355,15 @@ namespace Unity.Netcode
             });
         }
 
+        // Each client gets its id and the connected ids.
+        void SendClientLists()
+        {
+            foreach (NetPeer peer in Peers())
+            {
+                peer.Send(ClientsFrame(peer.Id));
+            }
+        }
+
         internal void SendVariable(NetworkVariableBase variable)
         {
             byte[] value = variable.Save();
@@ -450,10 +459,7 @@ namespace Unity.Netcode
             if (body == NetPeer.Accepted)
             {
                 // Everyone learns the new list; the newcomer gets the objects already spawned.
-                foreach (NetPeer other in Peers())
-                {
-                    other.Send(ClientsFrame(other.Id));
-                }
+                SendClientLists();
                 foreach (NetworkObject obj in SpawnManager.SpawnedObjects.Values)
                 {
                     peer.Send(SpawnFrame(obj));
@@ -586,10 +592,7 @@ namespace Unity.Netcode
                 }
             }
             OnClientDisconnectCallback?.Invoke(peer.Id);
-            foreach (NetPeer other in Peers())
-            {
-                other.Send(ClientsFrame(other.Id));
-            }
+            SendClientLists();
         }
     }
 }

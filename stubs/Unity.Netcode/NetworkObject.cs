@@ -99,20 +99,6 @@ namespace Unity.Netcode
     {
         public NetworkObject NetworkObject => GetComponent<NetworkObject>();
 
-        // The manager of the spawned object, else the running one.
-        NetworkManager Manager
-        {
-            get
-            {
-                NetworkObject obj = NetworkObject;
-                return obj != null && obj.manager != null ? obj.manager : NetworkManager.Singleton;
-            }
-        }
-
-        public bool IsServer => Manager != null && Manager.IsServer;
-
-        public bool IsClient => Manager != null && Manager.IsClient;
-
         public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
 
         public ulong OwnerClientId => NetworkObject == null ? 0 : NetworkObject.OwnerClientId;

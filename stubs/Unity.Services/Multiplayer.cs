@@ -51,13 +51,14 @@ namespace Unity.Services.Multiplayer
             {
                 try
                 {
-                    int port = Manager().StartHost(options.MaxPlayers);
+                    NetworkManager manager = Manager();
+                    int port = manager.StartHost(options.MaxPlayers);
                     string code = "";
                     for (int rest = port; rest > 0; rest /= 36)
                     {
                         code = Digits[rest % 36] + code;
                     }
-                    return Task.FromResult<IHostSession>(new Session(NetworkManager.Singleton, code.PadLeft(6, '0')));
+                    return Task.FromResult<IHostSession>(new Session(manager, code.PadLeft(6, '0')));
                 }
                 catch (Exception error)
                 {

@@ -50,11 +50,9 @@ namespace UnityEngine.InputSystem.Controls
         // The host acts between frames: a change counts for the next frame.
         bool pressed;
         int pressFrame = -1;
-        int releaseFrame = -1;
 
         public bool isPressed => pressed;
         public bool wasPressedThisFrame => pressFrame == Time.frameCount;
-        public bool wasReleasedThisFrame => releaseFrame == Time.frameCount;
 
         internal void Press()
         {
@@ -66,16 +64,13 @@ namespace UnityEngine.InputSystem.Controls
 
         internal void Release()
         {
-            if (!pressed)
-                return;
             pressed = false;
-            releaseFrame = Time.frameCount + 1;
         }
 
         internal void Reset()
         {
             pressed = false;
-            pressFrame = releaseFrame = -1;
+            pressFrame = -1;
         }
     }
 

@@ -35,18 +35,12 @@ namespace UnityEngine
 
     public class AudioListener : AudioBehaviour
     {
-        static float masterVolume = 1f;
-
         static AudioListener()
         {
-            UnityStandIn.Host.ResetHooks.Add(() => masterVolume = 1f);
+            UnityStandIn.Host.ResetHooks.Add(() => volume = 1f);
         }
 
-        public static float volume
-        {
-            get { return masterVolume; }
-            set { masterVolume = value; }
-        }
+        public static float volume { get; set; } = 1f;
     }
 
     public class AudioClip : Object

@@ -18,8 +18,6 @@ namespace UnityEngine
         // Radians per second, world space.
         public Vector3 angularVelocity;
         public float mass = 1f;
-        public bool isKinematic;
-        public bool useGravity = true;
         public RigidbodyInterpolation interpolation;
         public CollisionDetectionMode collisionDetectionMode;
         Vector3 com;
@@ -93,22 +91,17 @@ namespace UnityEngine
                 l.y / (k * (s.x * s.x + s.z * s.z) + 1e-6f), l.z / (k * (s.x * s.x + s.y * s.y) + 1e-6f));
         }
 
-        internal bool Dynamic => !isKinematic;
-
         internal void Integrate(float dt)
         {
-            if (!isKinematic)
-            {
-                linearVelocity += (accel + (useGravity ? Physics.gravity : Vector3.zero)) * dt + dv;
-                // Unity's default angular damping, 0.05.
-                angularVelocity = (angularVelocity + angAccel * dt + dw) / (1f + 0.05f * dt);
-                Vector3 c = worldCenterOfMass;
-                Vector3 offset = c - transform.position;
-                float w = angularVelocity.magnitude;
-                Quaternion turn = w > 1e-6f ? Quaternion.AngleAxis(w * dt * Mathf.Rad2Deg, angularVelocity / w) : Quaternion.identity;
-                transform.rotation = (turn * transform.rotation).normalized;
-                transform.position = c + linearVelocity * dt - turn * offset;
-            }
+            linearVelocity += (accel + Physics.gravity) * dt + dv;
+            // Unity's default angular damping, 0.05.
+            angularVelocity = (angularVelocity + angAccel * dt + dw) / (1f + 0.05f * dt);
+            Vector3 c = worldCenterOfMass;
+            Vector3 offset = c - transform.position;
+            float w = angularVelocity.magnitude;
+            Quaternion turn = w > 1e-6f ? Quaternion.AngleAxis(w * dt * Mathf.Rad2Deg, angularVelocity / w) : Quaternion.identity;
+            transform.rotation = (turn * transform.rotation).normalized;
+            transform.position = c + linearVelocity * dt - turn * offset;
             accel = dv = angAccel = dw = Vector3.zero;
         }
 
@@ -165,7 +158,6 @@ namespace UnityEngine
         // The other's velocity minus the receiver's.
         public Vector3 relativeVelocity { get; }
         public Rigidbody rigidbody { get; }
-        public int contactCount => 1;
 
         public ContactPoint GetContact(int index)
         {
@@ -181,12 +173,11 @@ namespace UnityEngine
         public float distance { get; internal set; }
         public Collider collider { get; internal set; }
         public Rigidbody rigidbody => collider == null ? null : collider.Body;
-        public Transform transform => collider == null ? null : collider.transform;
     }
 
     public static class Physics
     {
-        public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
+        internal static readonly Vector3 gravity = new Vector3(0f, -9.81f, 0f);
         static HashSet<(BoxCollider, BoxCollider)> contacts = new HashSet<(BoxCollider, BoxCollider)>();
         // Boxes this close stay in contact (no new OnCollisionEnter).
         const float Margin = 0.01f;
@@ -194,11 +185,7 @@ namespace UnityEngine
 
         static Physics()
         {
-            Host.ResetHooks.Add(() =>
-            {
-                contacts.Clear();
-                gravity = new Vector3(0f, -9.81f, 0f);
-            });
+            Host.ResetHooks.Add(contacts.Clear);
         }
 
         // The layer mask and trigger setting are ignored: every enabled box counts.
@@ -290,7 +277,8 @@ namespace UnityEngine
                 {
                     BoxCollider b = boxes[j];
                     Rigidbody rb = owners[j];
-                    if (!b.enabled || ra == rb || !((ra != null && ra.Dynamic) || (rb != null && rb.Dynamic))) continue;
+                    // Two boxes of one body, or two without a body, do not touch.
+                    if (!b.enabled || ra == rb) continue;
                     Box A = new Box(a), B = new Box(b);
                     if (!Overlap(A, B, out Vector3 n, out float depth, out int axis)) continue;
                     bool was = contacts.Contains((a, b));
@@ -326,7 +314,7 @@ namespace UnityEngine
         // a few passes of impulses, each point's total kept pushing only, so a box lying on a face rests on it.
         static void Resolve(Rigidbody ra, Rigidbody rb, List<Vector3> points, Vector3 n, float depth)
         {
-            bool da = ra != null && ra.Dynamic, db = rb != null && rb.Dynamic;
+            bool da = ra != null, db = rb != null;
             float wa = da ? 1f / ra.mass : 0f, wb = db ? 1f / rb.mass : 0f;
             var total = new float[points.Count];
             for (int pass = 0; pass < 8; pass++)
@@ -338,14 +326,12 @@ namespace UnityEngine
                     if (da)
                     {
                         closing += Vector3.Dot(ra.GetPointVelocity(p), n);
-                        Vector3 r = p - ra.worldCenterOfMass;
-                        k += Vector3.Dot(Vector3.Cross(ra.InverseInertia(Vector3.Cross(r, n)), r), n);
+                        k += TurnTerm(ra, p, n);
                     }
                     if (db)
                     {
                         closing -= Vector3.Dot(rb.GetPointVelocity(p), n);
-                        Vector3 r = p - rb.worldCenterOfMass;
-                        k += Vector3.Dot(Vector3.Cross(rb.InverseInertia(Vector3.Cross(r, n)), r), n);
+                        k += TurnTerm(rb, p, n);
                     }
                     float j = Math.Max(total[i] - closing / k, 0f) - total[i];
                     total[i] += j;
@@ -355,6 +341,13 @@ namespace UnityEngine
             }
             if (da) ra.transform.position += n * (depth * wa / (wa + wb));
             if (db) rb.transform.position -= n * (depth * wb / (wa + wb));
+        }
+
+        // What the body's turning adds to the inverse mass an impulse along n meets at the world point p.
+        static float TurnTerm(Rigidbody body, Vector3 p, Vector3 n)
+        {
+            Vector3 r = p - body.worldCenterOfMass;
+            return Vector3.Dot(Vector3.Cross(body.InverseInertia(Vector3.Cross(r, n)), r), n);
         }
 
         // A world box: centre, unit axes, half extents.

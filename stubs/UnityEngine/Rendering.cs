@@ -185,7 +185,7 @@ namespace UnityEngine
             new Sprite { texture = texture, rect = rect };
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude,
-            SpriteMeshType meshType, Vector4 border) => new Sprite { texture = texture, rect = rect };
+            SpriteMeshType meshType, Vector4 border) => Create(texture, rect, pivot);
     }
 
     public class Font : Object
