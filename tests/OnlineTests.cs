@@ -351,8 +351,9 @@ namespace Tests
             // Were it sent, the host would take its own cart out, one cart left.
             NetSession.Broadcast(NetOp.Out, NetworkManager.Singleton.SpawnManager.SpawnedObjects.Keys.Min(), 2, 1);
             Assert.Equal(0, heard);
-            Assert.Contains("RESTANTS : 8 / 8", Shows(host, "GO !"));
-            Assert.Contains("RESTANTS : 8 / 8", Shows("GO !"));
+            // Online, the count shows from GO on.
+            Assert.Contains("RESTANTS : 8 / 8", Shows(host, "RESTANTS"));
+            Assert.Contains("RESTANTS : 8 / 8", Shows("RESTANTS"));
         }
 
         [Fact]
