@@ -50,7 +50,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Write("", message, null);
-        public static void Log(object message, Object context) => Write("", message, context);
         public static void LogWarning(object message) => Write("Warning: ", message, null);
         public static void LogWarning(object message, Object context) => Write("Warning: ", message, context);
         public static void LogError(object message) => Error("Error: ", message, null);

@@ -384,8 +384,6 @@ namespace UnityEngine
             {
                 case WaitForSeconds _: return Time.time >= until;
                 case WaitForSecondsRealtime _: return Time.unscaledTime >= until;
-                case AsyncOperation op: return op.isDone;
-                case Coroutine other: return other.done;
                 default: return true;
             }
         }
