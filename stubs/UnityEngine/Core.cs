@@ -127,13 +127,6 @@ namespace UnityEngine
         bool active = true;
         public string tag = "Untagged";
 
-        public GameObject(string name)
-        {
-            this.name = name;
-            World.objects.Add(this);
-            components.Add(new Transform { owner = this });
-        }
-
         public GameObject(string name, params Type[] types)
         {
             this.name = name;

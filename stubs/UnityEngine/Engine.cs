@@ -207,11 +207,7 @@ namespace UnityEngine.SceneManagement
 
         public static AsyncOperation LoadSceneAsync(string sceneName)
         {
-            if (!Host.HasScene(sceneName))
-            {
-                Debug.LogError("Scene '" + sceneName + "' couldn't be loaded because it has not been added to the build settings.");
-                return null;
-            }
+            if (!Host.Loadable(sceneName)) return null;
             var operation = new AsyncOperation(sceneName);
             Host.loads.Add(operation);
             return operation;

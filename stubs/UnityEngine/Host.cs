@@ -153,12 +153,15 @@ namespace UnityStandIn
 
         internal static void RequestScene(string scene)
         {
-            if (!HasScene(scene))
-            {
-                Debug.LogError("Scene '" + scene + "' couldn't be loaded because it has not been added to the build settings.");
-                return;
-            }
-            nextScene = scene;
+            if (Loadable(scene)) nextScene = scene;
+        }
+
+        // False, with Unity's error, for a scene that is not registered.
+        internal static bool Loadable(string scene)
+        {
+            if (HasScene(scene)) return true;
+            Debug.LogError("Scene '" + scene + "' couldn't be loaded because it has not been added to the build settings.");
+            return false;
         }
     }
 

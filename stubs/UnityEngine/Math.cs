@@ -90,10 +90,7 @@ namespace UnityEngine
         public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime)
         {
             float dt = Time.deltaTime;
-            smoothTime = MathF.Max(0.0001f, smoothTime);
-            float omega = 2f / smoothTime;
-            float k = omega * dt;
-            float exp = 1f / (1f + k + 0.48f * k * k + 0.235f * k * k * k);
+            float exp = Mathf.SpringDecay(smoothTime, dt, out float omega);
             Vector3 change = current - target;
             Vector3 temp = (currentVelocity + change * omega) * dt;
             currentVelocity = (currentVelocity - temp * omega) * exp;
@@ -396,10 +393,7 @@ namespace UnityEngine
         public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime)
         {
             float dt = Time.deltaTime;
-            smoothTime = MathF.Max(0.0001f, smoothTime);
-            float omega = 2f / smoothTime;
-            float k = omega * dt;
-            float exp = 1f / (1f + k + 0.48f * k * k + 0.235f * k * k * k);
+            float exp = SpringDecay(smoothTime, dt, out float omega);
             float change = current - target;
             float temp = (currentVelocity + omega * change) * dt;
             currentVelocity = (currentVelocity - omega * temp) * exp;
@@ -411,6 +405,14 @@ namespace UnityEngine
                 currentVelocity = 0f;
             }
             return output;
+        }
+
+        // The spring's stiffness omega and its decay over dt, shared by the SmoothDamps.
+        internal static float SpringDecay(float smoothTime, float dt, out float omega)
+        {
+            omega = 2f / MathF.Max(0.0001f, smoothTime);
+            float k = omega * dt;
+            return 1f / (1f + k + 0.48f * k * k + 0.235f * k * k * k);
         }
 
         public static float SmoothDampAngle(float current, float target, ref float currentVelocity, float smoothTime) =>

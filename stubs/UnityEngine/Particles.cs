@@ -135,11 +135,8 @@ namespace UnityEngine
             public float constantMin, constantMax, curveMultiplier;
             public AnimationCurve curve;
 
-            public MinMaxCurve(float constant)
+            public MinMaxCurve(float constant) : this(constant, constant)
             {
-                constantMin = constantMax = constant;
-                curveMultiplier = 0f;
-                curve = null;
             }
 
             public MinMaxCurve(float min, float max)

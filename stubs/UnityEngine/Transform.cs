@@ -77,16 +77,14 @@ namespace UnityEngine
             this.rotation = rotation;
         }
 
-        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo = Space.Self)
-        {
-            var turn = Quaternion.Euler(xAngle, yAngle, zAngle);
-            if (relativeTo == Space.World) rotation = turn * rotation;
-            else localRot = localRot * turn;
-        }
+        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo = Space.Self) =>
+            Turn(Quaternion.Euler(xAngle, yAngle, zAngle), relativeTo);
 
-        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
+        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self) =>
+            Turn(Quaternion.AngleAxis(angle, axis), relativeTo);
+
+        void Turn(Quaternion turn, Space relativeTo)
         {
-            var turn = Quaternion.AngleAxis(angle, axis);
             if (relativeTo == Space.World) rotation = turn * rotation;
             else localRot = localRot * turn;
         }

@@ -82,11 +82,7 @@ namespace UnityStandIn
             if (suspended > 0 || c.destroyed) return;
             if (!c.owner.activeInHierarchy)
             {
-                if (c.enableCalled)
-                {
-                    c.enableCalled = false;
-                    Call(c, "OnDisable");
-                }
+                Disable(c);
                 return;
             }
             if (!c.awoken)
@@ -96,17 +92,23 @@ namespace UnityStandIn
                 if (c.destroyed) return;
                 if (Method(c.GetType(), "Start") != null) c.startPending = true;
             }
-            bool enabled = Enabled(c);
-            if (enabled && !c.enableCalled)
+            if (!Enabled(c))
+            {
+                Disable(c);
+            }
+            else if (!c.enableCalled)
             {
                 c.enableCalled = true;
                 Call(c, "OnEnable");
             }
-            else if (!enabled && c.enableCalled)
-            {
-                c.enableCalled = false;
-                Call(c, "OnDisable");
-            }
+        }
+
+        // OnDisable once, if OnEnable was called.
+        static void Disable(Component c)
+        {
+            if (!c.enableCalled) return;
+            c.enableCalled = false;
+            Call(c, "OnDisable");
         }
 
         internal static void RefreshTree(GameObject go)
@@ -138,7 +140,7 @@ namespace UnityStandIn
             foreach (var c in components.ToArray())
             {
                 if (c.destroyed || !c.awoken || c.startPending || !c.owner.activeInHierarchy || !Enabled(c)) continue;
-                if (Method(c.GetType(), name) != null) Call(c, name);
+                Call(c, name);
             }
         }
 
@@ -161,11 +163,7 @@ namespace UnityStandIn
                 Gather(go, all);
                 foreach (var c in all)
                 {
-                    if (c.enableCalled && !c.destroyed)
-                    {
-                        c.enableCalled = false;
-                        Call(c, "OnDisable");
-                    }
+                    if (!c.destroyed) Disable(c);
                 }
                 foreach (var c in all)
                 {
@@ -176,11 +174,7 @@ namespace UnityStandIn
             }
             else if (obj is Component c && !(c is Transform))
             {
-                if (c.enableCalled)
-                {
-                    c.enableCalled = false;
-                    Call(c, "OnDisable");
-                }
+                Disable(c);
                 if (c.awoken) Call(c, "OnDestroy");
                 c.destroyed = true;
                 c.owner.components.Remove(c);
