@@ -1,6 +1,7 @@
 // The host's part: the assets and scenes that Unity would load for the game, built in code.
 using CaddiesBattle;
 using Unity.Netcode;
+using Unity.Netcode.Components;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityStandIn;
@@ -24,6 +25,7 @@ namespace Example
             cart = MakeCart("Caddie");
             var network = MakeCart(NetSession.CartResource);
             network.gameObject.AddComponent<NetworkObject>();
+            network.gameObject.AddComponent<NetworkTransform>();
             network.gameObject.AddComponent<NetCaddie>();
             Host.RegisterAsset(NetSession.CartResource, network.gameObject);
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -146,6 +147,13 @@ namespace Tests
 
         protected static int Carts(string screen) => screen.Split('\n').Count(l => l.StartsWith("corps "));
 
+        // Where the screen shows the carts of that name, in the screen's order.
+        protected static List<Vector3> Bodies(string screen, string name) =>
+            Regex.Matches(screen, @"^corps " + Regex.Escape(name) + @" \((\S+), (\S+), (\S+)\)", RegexOptions.Multiline)
+                .Select(m => new Vector3(float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture),
+                    float.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture), float.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture)))
+                .ToList();
+
         public override void Dispose()
         {
             foreach (var copy in copies) copy.Dispose();
@@ -259,19 +267,28 @@ namespace Tests
             var arena = Shows("Annonce : 3");
             Assert.Equal(8, Carts(arena));
             Assert.Equal("Joueur", Camera.main.GetComponent<CaddieCamera>().target.name);
-            Assert.Equal(8, Carts(Shows(other, "Annonce : 2")));
+            var spawned = Shows(other, "Annonce : 2");
+            Assert.Equal(8, Carts(spawned));
             // The other's skin has come with its cart's NetworkVariable.
             var theirs = Object.FindObjectsByType<NetCaddie>(FindObjectsSortMode.None).Single(c => c.OwnerClientId != 0);
             var block = new MaterialPropertyBlock();
             theirs.transform.Find("Saucisson").GetComponent<SkinnedMeshRenderer>().GetPropertyBlock(block);
             Assert.Equal((Color32)Cosmetics.Find("piment").color, (Color32)block.GetColor(Shader.PropertyToID("_BaseColor")));
 
+            // From GO on, the other drives: this copy shows its cart where the other shows it, and
+            // the other shows the host's bots moving.
+            Shows(other, "GO !");
+            other.Send("hold w", "wait 0.5");
+            var driving = Shows(other, "corps Joueur");
+            Assert.True((Bodies(driving, "Joueur")[0] - Bodies(Screen(), "CaddieReseau(Clone)")[0]).magnitude < 2f);
+            var seen = Bodies(spawned, "CaddieReseau(Clone)").Zip(Bodies(driving, "CaddieReseau(Clone)"));
+            Assert.True(seen.Count(p => (p.First - p.Second).magnitude > 0.3f) >= 4, driving);
+
             // All bots but one drop off; that one stands still, out of the other's way.
             var bots = Object.FindObjectsByType<CaddieBot>(FindObjectsSortMode.None).OrderBy(b => b.transform.position.x).ToList();
             bots.Last().enabled = false;
             bots.Last().GetComponent<CaddieController>().SetInput(Vector2.zero, false, false);
             foreach (var bot in bots.Take(5)) bot.transform.position += Vector3.down * 10;
-            other.Send("hold w");
             Shows(other, "RESTANTS : 3 / 8");
             Assert.Contains("Classement : 3e SUR 8", Shows(other, "Resultat : ÉLIMINÉ"));
             var playing = Shows("RESTANTS : 2 / 8");
