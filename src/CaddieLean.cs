@@ -74,7 +74,7 @@ namespace CaddiesBattle
             accel /= Time.fixedDeltaTime;
             // Braking (negative z) tips the body forward and accelerating tips it back; example: 4
             // m/s² of lateral acceleration gives 3.2° of roll.
-            target = Vector2.ClampMagnitude(new Vector2(accel.x * rollPerAcceleration, -accel.z * pitchPerAcceleration), maxAngle);
+            target = Vector2.ClampMagnitude(new Vector2(-accel.x * rollPerAcceleration, -accel.z * pitchPerAcceleration), maxAngle);
         }
 
         private void LateUpdate()

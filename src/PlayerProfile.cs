@@ -232,8 +232,7 @@ namespace CaddiesBattle
             bestRank = PlayerPrefs.GetInt("cb.bestRank", 0);
             coinsEarned = PlayerPrefs.GetInt("cb.coinsEarned", 0);
             owned.Clear();
-            // An empty saved string splits into a single empty id, which ends up in the owned set.
-            owned.UnionWith(PlayerPrefs.GetString(OwnedKey, "").Split(','));
+            owned.UnionWith(PlayerPrefs.GetString(OwnedKey, "").Split(',', System.StringSplitOptions.RemoveEmptyEntries));
             foreach (CosmeticType type in System.Enum.GetValues(typeof(CosmeticType)))
             {
                 string defaultId = Cosmetics.Default(type).id;

@@ -56,6 +56,7 @@ namespace Tests
             var first = await PlayerProfile.RecordMatchAsync(4, 8, 20, 80);
             var second = await PlayerProfile.RecordMatchAsync(1, 8, 100, 400);
             Assert.Equal((0, 2), (first.levelsGained, second.levelsGained));
+            Assert.DoesNotContain("", PlayerPrefs.GetString("cb.owned").Split(','));
             Assert.Equal(new[] { 2, 1, 1, 1, 120, 620, 480 }, new[] { PlayerProfile.MatchesPlayed, PlayerProfile.Wins,
                 PlayerProfile.Podiums, PlayerProfile.BestRank, PlayerProfile.CoinsEarned, PlayerProfile.Coins, PlayerProfile.Xp });
             PlayerProfile.LevelProgress(out int level, out int progress);

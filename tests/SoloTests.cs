@@ -307,7 +307,7 @@ namespace Tests
             Run("hold w", "wait 0.5");
             Assert.InRange(Pitch(), -15f, -5f);
             Run("hold d", "wait 0.4");
-            Assert.InRange(Roll(), 3f, 25f);
+            Assert.InRange(Roll(), -25f, -3f);
             Run("release d", "release w", "hold space", "wait 1.5", "release space");
             Assert.Equal(0f, Pitch(), 0);
 
