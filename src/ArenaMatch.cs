@@ -360,15 +360,19 @@ namespace CaddiesBattle
                     break;
 
                 case NetOp.Fell:
-                    if (NetSession.IsHost) HostEliminate(id);
+                    // Chacun ne déclare que son propre caddie.
+                    if (NetSession.IsHost && cartOfClient.TryGetValue(sender, out var cart) && cart == id) HostEliminate(id);
                     break;
 
                 case NetOp.Out:
+                    // Éliminations et victoires ne viennent que de l'hôte.
+                    if (sender != NetworkManager.ServerClientId) break;
                     aliveCount = b;
                     if (id == playerObjectId && player != null) Finish(a);
                     break;
 
                 case NetOp.Win:
+                    if (sender != NetworkManager.ServerClientId) break;
                     if (id == playerObjectId && player != null) Finish(1);
                     break;
             }

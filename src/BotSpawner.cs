@@ -62,8 +62,7 @@ namespace CaddiesBattle
             var block = new MaterialPropertyBlock();
             block.SetColor(BaseColor, color);
 
-            // Only skinned meshes are tinted; plain MeshRenderers keep the source colours.
-            foreach (var renderer in bot.GetComponentsInChildren<SkinnedMeshRenderer>())
+            foreach (var renderer in bot.GetComponentsInChildren<Renderer>())
                 renderer.SetPropertyBlock(block);
         }
     }
