@@ -254,7 +254,7 @@ namespace CaddiesBattle
 
         void SpawnOnline()
         {
-            var prefab = Resources.Load<GameObject>("CaddieReseau");
+            var prefab = Resources.Load<GameObject>(NetSession.CartResource);
             if (prefab == null)
             {
                 Debug.LogError("[Caddies Battle] Caddie réseau introuvable. Lancez le menu « Caddies Battle > Mettre à jour le caddie réseau ».");
@@ -500,7 +500,7 @@ namespace CaddiesBattle
             {
                 UIKit.MakeButton("BoutonLobby", parent, "RETOUR AU LOBBY", font, 44,
                         UIKit.Red, rounded, anchor, new Vector2(0f, -190f), new Vector2(560f, 110f))
-                    .onClick.AddListener(() => { NetSession.Leave(); SceneLoader.Load("Lobby"); });
+                    .onClick.AddListener(() => { NetSession.Leave(); SceneLoader.Load(ReturnToLobby.LobbyScene); });
             }
             else
             {
@@ -509,7 +509,7 @@ namespace CaddiesBattle
                     .onClick.AddListener(() => SceneLoader.Load(SceneManager.GetActiveScene().name));
                 UIKit.MakeButton("BoutonLobby", parent, "LOBBY", font, 50,
                         UIKit.Navy, rounded, anchor, new Vector2(230f, -190f), new Vector2(400f, 110f))
-                    .onClick.AddListener(() => SceneLoader.Load("Lobby"));
+                    .onClick.AddListener(() => SceneLoader.Load(ReturnToLobby.LobbyScene));
             }
         }
 

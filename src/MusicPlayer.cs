@@ -74,8 +74,7 @@ namespace CaddiesBattle
         // Le titre et le salon ont l'ambiance du menu ; toute autre scène a celle de la partie.
         private void OnSceneLoaded(Scene scene, LoadSceneMode mode)
         {
-            // These names must match ReturnToLobby's scene names, or the wrong music plays.
-            bool menu = scene.name == "MainMenu" || scene.name == "Lobby";
+            bool menu = scene.name == ReturnToLobby.TitleScene || scene.name == ReturnToLobby.LobbyScene;
             Switch(menu ? MusicTrack.Menu : MusicTrack.Game);
         }
 

@@ -226,9 +226,9 @@ namespace CaddiesBattle
             // waiting for the service.
             Leave();
             string scene = SceneManager.GetActiveScene().name;
-            if (scene != "Lobby" && scene != "MainMenu")
+            if (scene != ReturnToLobby.LobbyScene && scene != ReturnToLobby.TitleScene)
             {
-                SceneLoader.Load("Lobby");
+                SceneLoader.Load(ReturnToLobby.LobbyScene);
             }
         }
 
@@ -307,9 +307,9 @@ namespace CaddiesBattle
 
         static void Dispatch(ulong sender, NetOp op, ulong id, int a, int b, string text)
         {
-            // Only a Load coming from the server (client id 0) moves a client; the host already
-            // loaded in StartMatch.
-            if (op == NetOp.Load && !IsHost && sender == 0)
+            // Only a Load coming from the server moves a client; the host already loaded in
+            // StartMatch.
+            if (op == NetOp.Load && !IsHost && sender == NetworkManager.ServerClientId)
             {
                 SceneLoader.Load(text);
             }

@@ -51,8 +51,7 @@ namespace CaddiesBattle
                 return;
             }
 
-            // The maximum of 8 matches the slot count on the matchmaking screen.
-            playersText.text = "JOUEURS : " + NetSession.PlayerCount + " / " + 8;
+            playersText.text = "JOUEURS : " + NetSession.PlayerCount + " / " + NetSession.MaxPlayers;
         }
 
         /// <summary>Efface l'écran courant pour afficher le suivant.</summary>

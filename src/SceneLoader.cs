@@ -141,7 +141,7 @@ namespace CaddiesBattle
             // The base position is set again each frame, so the sway stays centred on the camera
             // offset and never accumulates.
             tumbling.position = StagePosition + ModelOffset
-                + new Vector3(Mathf.Sin(time * 1.1f) * 0.45f, Mathf.Sin(time * 1.7f) * FadeDuration, 0f);
+                + new Vector3(Mathf.Sin(time * 1.1f) * 0.45f, Mathf.Sin(time * 1.7f) * 0.25f, 0f);
         }
 
         void BuildInterface()
