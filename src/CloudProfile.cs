@@ -1,6 +1,6 @@
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
-using Unity.Collections;
 using Unity.Services.Authentication;
 using Unity.Services.CloudCode;
 using Unity.Services.Core;
@@ -185,7 +185,7 @@ namespace CaddiesBattle
 
         static async Task<ServerReply> Send(string action, params (string name, object value)[] arguments)
         {
-            var parameters = new System.Collections.Generic.Dictionary<string, object> { { "action", action } };
+            var parameters = new Dictionary<string, object> { { "action", action } };
             foreach (var argument in arguments)
             {
                 // A later argument with the same name overwrites an earlier one, including

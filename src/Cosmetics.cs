@@ -176,8 +176,7 @@ namespace CaddiesBattle
             }
             ApplySkin(root, PlayerProfile.Equipped(CosmeticType.Skin).color);
             ApplyCartPaint(root, PlayerProfile.Equipped(CosmeticType.CartPaint).color);
-            CaddieImpactEffect effect;
-            if (root.TryGetComponent(out effect))
+            if (root.TryGetComponent(out CaddieImpactEffect effect))
             {
                 effect.SetColor(PlayerProfile.Equipped(CosmeticType.Cloud).color);
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 
 namespace CaddiesBattle
@@ -77,7 +78,7 @@ namespace CaddiesBattle
                 // items.
                 return serverItems.Select(Cosmetics.Find).Where(item => item != null).ToArray();
             }
-            System.Collections.Generic.List<CosmeticItem> pool = Cosmetics.CartPaints.Skip(1)
+            List<CosmeticItem> pool = Cosmetics.CartPaints.Skip(1)
                 .Concat(Cosmetics.Clouds.Skip(1)).ToList();
 
             // Graine dépendante du jour, même résultat partout.

@@ -162,8 +162,8 @@ namespace CaddiesBattle
             gear.onClick.AddListener(() => Show(Page.Settings));
             var icon = UIKit.Rect("Icone", gear.transform);
             UIKit.Place(icon, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(64, 64));
-            icon.gameObject.AddComponent<UnityEngine.UI.Image>().sprite = UIKit.GearSprite;
-            icon.GetComponent<UnityEngine.UI.Image>().raycastTarget = false;
+            icon.gameObject.AddComponent<Image>().sprite = UIKit.GearSprite;
+            icon.GetComponent<Image>().raycastTarget = false;
 
             UIKit.Place(UIKit.Label("Legende", canvas, "PARAMÈTRES", font, 18, Color.white).rectTransform,
                 topRight, new Vector2(-90, -125), new Vector2(160, 24));
@@ -385,8 +385,7 @@ namespace CaddiesBattle
         void BuildProfile()
         {
             var anchor = new Vector2(0.5f, 1);
-            int level, progress;
-            PlayerProfile.LevelProgress(out level, out progress);
+            PlayerProfile.LevelProgress(out int level, out int progress);
             int needed = PlayerProfile.XpForLevel(level);
 
             UIKit.Place(UIKit.Label("Pseudo", playContent, CloudProfile.DisplayName, font, 40,

@@ -68,10 +68,10 @@ namespace CaddiesBattle
                 session = await MultiplayerService.Instance.CreateSessionAsync(options);
                 return null;
             }
-            catch (Exception error2)
+            catch (Exception exception)
             {
-                Debug.LogWarning("[Caddies Battle] Création de partie échouée : " + error2);
-                return "Impossible de créer la partie. " + error2.Message;
+                Debug.LogWarning("[Caddies Battle] Création de partie échouée : " + exception);
+                return "Impossible de créer la partie. " + exception.Message;
             }
         }
 
@@ -90,10 +90,10 @@ namespace CaddiesBattle
                 session = await MultiplayerService.Instance.JoinSessionByCodeAsync(code.Trim().ToUpperInvariant());
                 return null;
             }
-            catch (Exception error2)
+            catch (Exception exception)
             {
-                Debug.LogWarning("[Caddies Battle] Arrivée dans la partie échouée : " + error2);
-                return "Impossible de rejoindre. Vérifie le code. " + error2.Message;
+                Debug.LogWarning("[Caddies Battle] Arrivée dans la partie échouée : " + exception);
+                return "Impossible de rejoindre. Vérifie le code. " + exception.Message;
             }
         }
 
@@ -181,22 +181,22 @@ namespace CaddiesBattle
             // config and transport are set.
             manager.SetActive(false);
 
-            NetworkManager started = manager.AddComponent<NetworkManager>();
-            if (started.NetworkConfig == null)
+            NetworkManager network = manager.AddComponent<NetworkManager>();
+            if (network.NetworkConfig == null)
             {
-                started.NetworkConfig = new NetworkConfig();
+                network.NetworkConfig = new NetworkConfig();
             }
-            started.NetworkConfig.NetworkTransport = manager.AddComponent<UnityTransport>();
+            network.NetworkConfig.NetworkTransport = manager.AddComponent<UnityTransport>();
             // Scene changes travel as NetOp.Load messages and SceneLoader, not through Netcode
             // scene management.
-            started.NetworkConfig.EnableSceneManagement = false;
+            network.NetworkConfig.EnableSceneManagement = false;
 
             GameObject cartPrefab = Resources.Load<GameObject>(CartResource);
             if (cartPrefab != null)
             {
                 // The cart prefab must be registered identically on host and clients, or its
                 // spawns cannot be matched.
-                started.AddNetworkPrefab(cartPrefab);
+                network.AddNetworkPrefab(cartPrefab);
             }
             else
             {
@@ -204,10 +204,10 @@ namespace CaddiesBattle
             }
             // Handlers are registered on both server and client start so the host, which is both,
             // and pure clients can all receive.
-            started.OnServerStarted += RegisterMessages;
-            started.OnClientStarted += RegisterMessages;
-            started.OnClientStopped += OnStopped;
-            started.OnClientDisconnectCallback += delegate(ulong clientId)
+            network.OnServerStarted += RegisterMessages;
+            network.OnClientStarted += RegisterMessages;
+            network.OnClientStopped += OnStopped;
+            network.OnClientDisconnectCallback += delegate(ulong clientId)
             {
                 ClientLeft?.Invoke(clientId);
             };
