@@ -51,7 +51,7 @@ namespace CaddiesBattle
 
         GameObject mainPanel;              // fond des pages boutique / pass / paramètres
         GameObject sidePanel;              // panneau de droite (accueil ou casier)
-        GameObject launchButton;
+        GameObject playButtons;
         GameObject shopPage;
         GameObject passPage;
         GameObject settingsPage;
@@ -203,7 +203,7 @@ namespace CaddiesBattle
 
             var play = UIKit.Rect("BoutonsDeJeu", canvas);
             UIKit.Place(play, new Vector2(0, 0), new Vector2(255, 125), new Vector2(450, 220));
-            launchButton = play.gameObject;
+            playButtons = play.gameObject;
             UIKit.MakeButton("BoutonLancer", play, "LANCER", font, 66, UIKit.Red, rounded,
                 new Vector2(0.5f, 1), new Vector2(0, -60), new Vector2(450, 120))
                 .onClick.AddListener(() => Matchmaking.Search(GameConfig.ArenaSceneOr(gameScene)));
@@ -325,7 +325,7 @@ namespace CaddiesBattle
             playContent.gameObject.SetActive(page == Page.Play);
             lockerRows.gameObject.SetActive(page == Page.Locker);
             // LANCER and PARTIE PRIVÉE share one parent, so both are hidden outside the home page.
-            launchButton.SetActive(page == Page.Play);   // LANCER n'apparaît que sur l'accueil
+            playButtons.SetActive(page == Page.Play);   // LANCER n'apparaît que sur l'accueil
             shopPage.SetActive(page == Page.Shop);
             passPage.SetActive(page == Page.Pass);
             settingsPage.SetActive(page == Page.Settings);
